@@ -1,0 +1,33 @@
+using ElbeRen.ViewModels.Pages.MassProduction;
+
+using System.Windows.Controls;
+
+using Wpf.Ui.Controls;
+
+
+namespace ElbeRen.Views.Pages.MassProduction;
+
+public partial class SPC2168PlatformPage : Page, INavigableView<SPC2168PlatformViewModel>
+{
+    /// <summary>
+    /// The page's XAML bindings reach the view model through this property.
+    /// </summary>
+    public SPC2168PlatformViewModel ViewModel
+    {
+        get;
+    }
+
+
+    public SPC2168PlatformPage(SPC2168PlatformViewModel viewModel)
+    {
+        ViewModel = viewModel;
+        // The page itself is the DataContext, so bindings go through ViewModel; this is set before
+        // InitializeComponent.
+        this.DataContext = this;
+
+        InitializeComponent();
+
+
+    }
+
+}
