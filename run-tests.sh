@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Builds every part of the project and runs all the tests; ends with "N passed, N failed".
+# Needs the packages that README.md lists (Mono, Xvfb, socat, gcc) and the .NET SDK.
+set -euo pipefail
+cd "$(dirname "$0")"
+ROOT=$(pwd)
+NUGET=${NUGET_PACKAGES:-$HOME/.nuget/packages}
+RESULTS=$(mktemp -d)
+export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+
+# xunit_mono DLL: runs a net48 xunit test assembly under Mono (dotnet test on net48 hangs here).
+xunit_mono() {
+  mono "$NUGET/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" "$1" -noshadow -xml "$RESULTS/$(basename "$1").xml"
+}
+
+# dotnet_tests PROJECT: builds and runs a net10.0 xunit test project.
+dotnet_tests() {
+  dotnet test "$1" --logger "trx;LogFileName=$RESULTS/$(basename "$1" .csproj).trx"
+}
+
+status=0
+
+# --- spUtil (002) and elbeRen (001/src/elbeRen), net48 under Mono ---
+
+# --- SQL Server stand-in and elbeRen's tests against it ---
+
+# --- ElbeRen (WPF program): its non-UI core, the device stand-in and their tests ---
+
+# --- ElbeRen (WPF program): the WPF-UI stand-in and the program itself (builds only: WPF needs Windows) ---
+
+python3 - "$RESULTS" <<'PY'
+import glob, re, sys
+p = f = 0
+for x in glob.glob(sys.argv[1] + "/*.xml"):
+    for a in re.finditer(r'<assembly [^>]*>', open(x).read()):
+        p += int(re.search(r' passed="(\d+)"', a.group()).group(1)); f += int(re.search(r' failed="(\d+)"', a.group()).group(1))
+for x in glob.glob(sys.argv[1] + "/*.trx"):
+    c = re.search(r'<Counters [^>]*>', open(x).read()).group()
+    p += int(re.search(r' passed="(\d+)"', c).group(1)); f += int(re.search(r' failed="(\d+)"', c).group(1))
+print(f"{p} passed, {f} failed")
+PY
+exit $status
