@@ -614,10 +614,10 @@ namespace ElbeRen.Views.Pages.MassProduction
 
                     // OTP
                     List<byte> otpInfoByteList = null;
-                    // The OTP record is sent only when UserOTPData is non-null.
-                    if (UserOTPData != null)
+                    // The OTP record is sent only when OTPData is non-null.
+                    if (OTPData != null)
                     {
-                        otpInfoByteList = DataStructure.GetOTPInfoBytes(UserOTPData);
+                        otpInfoByteList = DataStructure.GetOTPInfoBytes(OTPData);
                     }
 
                     // RND Code

@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls;
-using Wpf.Ui.Mvvm.Contracts;
 using Wpf.Ui.Controls;
 using System.Numerics;
 
@@ -2082,14 +2081,14 @@ public partial class SecuritySetting : Window
             //program OTP Data
             if (_devicename == "SPC1168_Platform" || _devicename == "SPC2168_Platform")
             {
-                // OTP records start at CodeStartAddressOTP and are never encrypted. No boundary
+                // OTP records start at the file's address (typed for a .bin) and are never encrypted. No boundary
                 // record is emitted; a range-checked HEX OTP image lies in the 512-byte window
                 // 0x11000400–0x110005FF, inside one 64 KiB page. The short tail record covers
                 // lengths that are a multiple of 4 but not of 16: 20 bytes give one 16-byte record
                 // and one 4-byte record.
                 if (OTPData != null && OTPData.Length != 0)
                 {
-                    UInt32 OTP_start_address = CodeStartAddressOTP;
+                    UInt32 OTP_start_address = ViewModel.OTPFileisBinaryFile ? Convert.ToUInt32(OTPFileStartAddr.Text.Trim(), 16) : CodeStartAddressOTP;
                     UInt32 OTP_byte_cnt = (UInt32)(OTPData.Length);
                     MyDataBuf = new byte[2];
                     MyDataBuf[0] = (byte)(OTP_start_address >> 24);

@@ -1,4 +1,3 @@
-using ElbeRen.Services.MassProduction;
 using ElbeRen.ViewModels.Pages.MassProduction;
 using System;
 using System.Collections.Generic;
