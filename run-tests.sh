@@ -27,6 +27,8 @@ status=0
 # --- ElbeRen (WPF program): its non-UI core, the device stand-in and their tests ---
 
 # --- ElbeRen (WPF program): the WPF-UI stand-in and the program itself (builds only: WPF needs Windows) ---
+# The stand-in (stubs/Wpf.Ui) builds through the program's ProjectReference.
+dotnet build 001_ElbeRen/src/ElbeRen.csproj || status=1
 
 python3 - "$RESULTS" <<'PY'
 import glob, re, sys
