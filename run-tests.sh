@@ -23,6 +23,12 @@ status=0
 # --- spUtil (002) and elbeRen (001/src/elbeRen), net48 under Mono ---
 
 # --- SQL Server stand-in and elbeRen's tests against it ---
+# The tests start the stand-in (stubs/SqlServer) on a free port and stop it; elbeRen's form needs a display.
+dotnet build stubs/SqlServer/SqlServer.csproj || status=1
+dotnet build 001_ElbeRen/tests/elbeRen.Tests/elbeRen.Tests.csproj || status=1
+# xvfb-run runs a command, not a shell function: the function goes along as text.
+export NUGET RESULTS
+xvfb-run -a bash -c "$(declare -f xunit_mono)"'; xunit_mono "$1"' xunit_mono 001_ElbeRen/tests/elbeRen.Tests/bin/Debug/net48/elbeRen.Tests.dll || status=1
 
 # --- ElbeRen (WPF program): its non-UI core, the device stand-in and their tests ---
 
