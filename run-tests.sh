@@ -21,6 +21,12 @@ dotnet_tests() {
 status=0
 
 # --- spUtil (002) and elbeRen (001/src/elbeRen), net48 under Mono ---
+# The library (002_MiteRexDataSpUtility/src) builds through the example's and the tests' references.
+dotnet build 001_ElbeRen/src/elbeRen/elbeRen.csproj || status=1
+dotnet build 002_MiteRexDataSpUtility/example/SpUtilityExample.csproj || status=1
+dotnet build 002_MiteRexDataSpUtility/tests/MiteRex.Data.SpUtility.Tests/MiteRex.Data.SpUtility.Tests.csproj || status=1
+mono 002_MiteRexDataSpUtility/example/bin/Debug/net48/SpUtilityExample.exe || status=1
+xunit_mono 002_MiteRexDataSpUtility/tests/MiteRex.Data.SpUtility.Tests/bin/Debug/net48/MiteRex.Data.SpUtility.Tests.dll || status=1
 
 # --- SQL Server stand-in and elbeRen's tests against it ---
 # The tests start the stand-in (stubs/SqlServer) on a free port and stop it; elbeRen's form needs a display.
