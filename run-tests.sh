@@ -37,6 +37,10 @@ export NUGET RESULTS
 xvfb-run -a bash -c "$(declare -f xunit_mono)"'; xunit_mono "$1"' xunit_mono 001_ElbeRen/tests/elbeRen.Tests/bin/Debug/net48/elbeRen.Tests.dll || status=1
 
 # --- ElbeRen (WPF program): its non-UI core, the device stand-in and their tests ---
+# The tests run the device stand-in (stubs/Device) on a socat pty pair; LD_PRELOAD of ptyioctl.so
+# lets the firmware code set DtrEnable/RtsEnable on a pty.
+gcc -shared -fPIC -O2 -o stubs/ptyioctl/ptyioctl.so stubs/ptyioctl/ptyioctl.c -ldl || status=1
+LD_PRELOAD="$ROOT/stubs/ptyioctl/ptyioctl.so" dotnet_tests 001_ElbeRen/tests/ElbeRen.Core.Tests/ElbeRen.Core.Tests.csproj || status=1
 
 # --- ElbeRen (WPF program): the WPF-UI stand-in and the program itself (builds only: WPF needs Windows) ---
 # The stand-in (stubs/Wpf.Ui) builds through the program's ProjectReference.
