@@ -62,7 +62,7 @@ sealed class Session(Stream stream, Catalog catalog)
     const byte NVarChar = 0xE7, IntN = 0x26, BitN = 0x68, FloatN = 0x6D;
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
 
-    Database db;
+    Database db, loginDb;
     int packetSize = 4096;
     byte packetId;
 
@@ -70,8 +70,14 @@ sealed class Session(Stream stream, Catalog catalog)
     {
         while (true)
         {
-            var (type, m) = ReadMessage();
+            var (type, m, reset) = ReadMessage();
             var w = new TokenWriter();
+            // A pooled connection, used again, asks for a reset: back to the log-on's database.
+            if (reset && loginDb != null)
+            {
+                db = loginDb;
+                w.Token(EnvChange, t => t.Write(new byte[] { 18, 0, 0 }));
+            }
             switch (type)
             {
                 case PreLogin:
@@ -144,6 +150,7 @@ sealed class Session(Stream stream, Catalog catalog)
             w.Done(Done, DoneError, 0);
             return false;
         }
+        loginDb = db;
         int requested = BitConverter.ToInt32(m, 8);
         w.EnvChange(1, db.Name, "master");
         w.EnvChangeBytes(7, Collation);
@@ -342,21 +349,24 @@ sealed class Session(Stream stream, Catalog catalog)
     /// <summary>The length of the ALL_HEADERS that begin a batch or an RPC message.</summary>
     static int HeadersLength(byte[] m) => m.Length >= 4 ? BitConverter.ToInt32(m, 0) : 0;
 
-    (byte Type, byte[] Data) ReadMessage()
+    /// <summary>A message, of one or more packets; Reset when its status asks for a connection reset.</summary>
+    (byte Type, byte[] Data, bool Reset) ReadMessage()
     {
         var data = new MemoryStream();
         byte type, status;
+        bool reset = false;
         var header = new byte[8];
         do
         {
             stream.ReadExactly(header);
             type = header[0];
             status = header[1];
+            reset |= (status & 0x18) != 0;
             var body = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2)) - 8];
             stream.ReadExactly(body);
             data.Write(body);
         } while ((status & 1) == 0);
-        return (type, data.ToArray());
+        return (type, data.ToArray(), reset);
     }
 
     void Send(byte[] payload)
