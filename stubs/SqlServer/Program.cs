@@ -401,19 +401,17 @@ sealed class TokenWriter : BinaryWriter
         Write(Encoding.Unicode.GetBytes(s));
     }
 
-    /// <summary>A token with a two-byte length before its body.</summary>
+    /// <summary>A token; all but COLMETADATA, ROW and RETURNSTATUS have a two-byte length before their body.</summary>
     public void Token(byte token, Action<TokenWriter> body)
     {
         var t = new TokenWriter();
         body(t);
         byte[] b = t.ToArray();
         Write(token);
-        if (token != ColMetadata && token != Row && token != ReturnStatusToken)
+        if (token != 0x81 && token != 0xD1 && token != 0x79)
             Write((ushort)b.Length);
         Write(b);
     }
-
-    const byte ColMetadata = 0x81, Row = 0xD1, ReturnStatusToken = 0x79;
 
     public void EnvChange(byte type, string newValue, string oldValue) =>
         Token(0xE3, t => { t.Write(type); t.BVarChar(newValue); t.BVarChar(oldValue); });
