@@ -707,8 +707,9 @@ namespace elbeRen
 				cmd.CommandText = selectCommand;
 				cmd.Connection = conn;
 				da.SelectCommand = cmd;
-				ds = new DataSet();
-				da.Fill(ds);
+				DataSet filled = new DataSet();
+				da.Fill(filled);
+				ds = filled;
 				// The flag is cleared only after a successful fill, so a failed load is tried
 				// again the next time the file is generated.
 				selectionChanged = false;
