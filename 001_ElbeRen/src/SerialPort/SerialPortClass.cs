@@ -93,7 +93,7 @@ namespace ElbeRen.SerialPort
         /// Reads exactly count bytes from currentPort, or returns null when they have not all come
         /// within timeoutMs.
         /// </summary>
-        private static byte[] ReadBytes(int count, int timeoutMs)
+        public static byte[] ReadBytes(int count, int timeoutMs)
         {
             byte[] data = new byte[count];
             int received = 0;

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using ElbeRen.Boot;
 using ElbeRen.FileParse;
@@ -141,21 +140,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                     return null;
                 }
 
-                byte[] packet = new byte[packetLength];
-                int received = 0;
-                Stopwatch watch = Stopwatch.StartNew();
-                while (received < packetLength && watch.ElapsedMilliseconds < 2000)
-                {
-                    if (SerialPortClass.currentPort.BytesToRead > 0)
-                    {
-                        received += SerialPortClass.currentPort.Read(packet, received, packetLength - received);
-                    }
-                    else
-                    {
-                        Thread.Sleep(1);
-                    }
-                }
-                if (received < packetLength)
+                byte[] packet = SerialPortClass.ReadBytes(packetLength, 2000);
+                if (packet == null)
                 {
                     return null;
                 }
