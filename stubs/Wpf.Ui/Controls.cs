@@ -22,7 +22,6 @@ namespace Wpf.Ui.Controls
     {
         Informational,
         Success,
-        Warning,
         Error
     }
 
