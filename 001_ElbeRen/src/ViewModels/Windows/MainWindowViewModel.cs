@@ -54,9 +54,9 @@ namespace ElbeRen.ViewModels.Windows
                     {
                         new NavigationViewItem()
                         {
-                            // Only the SPC1168 and SPC1169 entries open their own pages; every
-                            // other platform and tool entry navigates to DataPage. The ToolTip
-                            // lists the devices that the entry covers.
+                            // Each platform entry opens its own page; the tool entries, which
+                            // have no page, navigate to DataPage. The ToolTip lists the devices
+                            // that the entry covers.
                             Content = "SPC1168 Platform",
                             TargetPageType = typeof(SPC1168PlatformPage),
                             ToolTip = "Devices : SPC1168/SPD1148/SPC1158/SPD1163/SPM1173/SPD1178/SPD1188"
@@ -70,25 +70,25 @@ namespace ElbeRen.ViewModels.Windows
                         new NavigationViewItem()
                         {
                             Content = "SPC1185 Platform",
-                            TargetPageType = typeof(DataPage),
+                            TargetPageType = typeof(SPC1185PlatformPage),
                             ToolTip = "Devices : SPC1185"
                         },
                         new NavigationViewItem()
                         {
                             Content = "SPC2168 Platform",
-                            TargetPageType = typeof(DataPage),
+                            TargetPageType = typeof(SPC2168PlatformPage),
                             ToolTip = "Devices : SPC2168"
                         },
                         new NavigationViewItem()
                         {
                             Content = "SPC2188 Platform",
-                            TargetPageType = typeof(DataPage),
+                            TargetPageType = typeof(SPC2188PlatformPage),
                             ToolTip = "Devices : SPC2188"
                         },
                         new NavigationViewItem()
                         {
                             Content = "SPM0916",
-                            TargetPageType = typeof(DataPage),
+                            TargetPageType = typeof(SPM0916Page),
                             ToolTip = "Devices : SPM0916"
                         }
                     }
