@@ -9,10 +9,11 @@ namespace ElbeRen.Firmware
         public SPC1168PlatformBinData() {}
 
         /// <summary>
-        /// The tool firmware images, programmed at 0x10000000 and 0x10010000. The sources hold no
-        /// image, so both are null, which the page takes as "skip this section".
+        /// The tool firmware images, programmed at 0x10000000 and 0x10010000. Each is a blank
+        /// placeholder that stands for the vendor's image, which the sources do not hold: 256 bytes
+        /// of 0xFF, as erased flash. The real images replace them.
         /// </summary>
-        public static byte[] FirmwareDataOfSPC1168PlatformSection1 = null;
-        public static byte[] FirmwareDataOfSPC1168PlatformSection2 = null;
+        public static byte[] FirmwareDataOfSPC1168PlatformSection1 = Enumerable.Repeat((byte)0xFF, 256).ToArray();
+        public static byte[] FirmwareDataOfSPC1168PlatformSection2 = Enumerable.Repeat((byte)0xFF, 256).ToArray();
     }
 }
