@@ -82,6 +82,7 @@ namespace ElbeRen.Views.Pages.MassProduction
                         PrintInfo(InfoBarSeverity.Error, "Encrypt key number is null or bigger than 8.");
                         return;
                     }
+                    ViewModel.Password.Clear();
                     for (int i = 0; i < keyWord.Count(); i++)
                     {
                         // A token that is not hex or exceeds FF makes Convert.ToByte throw, which
