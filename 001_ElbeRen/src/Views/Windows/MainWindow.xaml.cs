@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Threading;
 using ElbeRen.SerialPort;
 using ElbeRen.ViewModels.Windows;
-using ElbeRen.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using Wpf.Ui.Controls;
 
@@ -118,7 +117,7 @@ namespace ElbeRen.Views.Windows
         {
             if ((e.OriginalSource as FrameworkElement)?.Tag as string == "tray_home")
             {
-                Navigate(typeof(DashboardPage));
+                ((NavigationViewItem)ViewModel.MenuItems[0]).IsSelected = true;
             }
         }
     }
