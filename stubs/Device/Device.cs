@@ -20,6 +20,8 @@
 //   99 66         leave the mode                   -> 79
 // In download mode a 28-byte project info record written to address 0 stores a project in the
 // first free slot i, with region address 0x00100000 * (1 + i); a name already stored is refused.
+// A test may mark cells whose writes are acknowledged but not kept (StuckCells), or cut every read
+// reply short (ReadReplyShortBy).
 using System.Diagnostics;
 using System.Text;
 
@@ -37,6 +39,10 @@ namespace DeviceStandIn
         /// What was written, by address; read by the tests once a session has ended.
         /// </summary>
         public readonly Dictionary<uint, byte> Memory = new Dictionary<uint, byte>();
+
+        public readonly HashSet<uint> StuckCells = new HashSet<uint>();
+
+        public int ReadReplyShortBy;
 
         private readonly bool protection;
         private readonly List<byte[]> projects = new List<byte[]>();
@@ -178,7 +184,10 @@ namespace DeviceStandIn
             }
             for (int i = 0; i < data.Length; i++)
             {
-                Memory[address.Value + (uint)i] = data[i];
+                if (!StuckCells.Contains(address.Value + (uint)i))
+                {
+                    Memory[address.Value + (uint)i] = data[i];
+                }
             }
             Send(ACK);
         }
@@ -197,7 +206,7 @@ namespace DeviceStandIn
             }
 
             uint address = BitConverter.ToUInt32(frame, 0);
-            byte[] reply = new byte[frame[4] + 2];
+            byte[] reply = new byte[frame[4] + 2 - ReadReplyShortBy];
             reply[0] = ACK;
             for (int i = 1; i < reply.Length; i++)
             {

@@ -293,11 +293,18 @@ namespace ElbeRen.Firmware
                         return errMsg;
                     }
 
-                    // Reads only once exactly this block's byte count is waiting.
-                    while (SerialPortClass.currentPort.BytesToRead != PacketLength)
+                    // Reads only once exactly this block's byte count is waiting; after about 2 s
+                    // of 1 ms polls, a shorter or longer reply ends as a time-out.
+                    int TimeOut = 0;
+                    while (SerialPortClass.currentPort.BytesToRead != PacketLength && TimeOut++ < 2000)
                     {
                         Thread.Sleep(1);
 
+                    }
+                    if (TimeOut >= 2000)
+                    {
+                        errMsg = "CMD '0x11' Response Time-out!";
+                        return errMsg;
                     }
 
                     SerialPortClass.currentPort.Read(data_buff, 0, PacketLength);
@@ -311,8 +318,8 @@ namespace ElbeRen.Firmware
 
 
                 // Reached only when every block was written and read back with no failed
-                // acknowledge.
-                IsProgramOk = true;
+                // acknowledge; the program is good only if what was read back equals the image.
+                IsProgramOk = data_read.SequenceEqual(FirmwareData);
 
             }
             catch (Exception ex)

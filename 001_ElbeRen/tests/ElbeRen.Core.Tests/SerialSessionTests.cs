@@ -56,6 +56,18 @@ namespace ElbeRen.Core.Tests
         }
 
         [Fact]
+        public void UpdateFirmware_FailsWhenTheReadBackDiffersOrComesShort()
+        {
+            StartDevice(false);
+            device.StuckCells.Add(0x10000105);
+            Assert.Equal("Firmware Program Fail.", FirmwareProgramSPC1168Platform.FirmwareUpdateProcess(0x10000000, new byte[512]));
+
+            device.ReadReplyShortBy = 1;
+            Assert.Equal("CMD '0x11' Response Time-out!", FirmwareProgramSPC1168Platform.FirmwareUpdateProcess(0x10000000, new byte[256]));
+            Assert.False(SerialPortClass.isFilterDataReceivedEvent);
+        }
+
+        [Fact]
         public void UpdateFirmware_StopsWhenReadProtectionIsEnabled()
         {
             StartDevice(true);
