@@ -368,7 +368,8 @@ namespace ElbeRen.Views.Pages.MassProduction
 
                     CptResult cptRst = new CptResult();
 
-                    ViewModel.UserDataSelected = true;
+                    // Set again only once every block of the new file has been taken.
+                    ViewModel.UserDataSelected = false;
                     SPC1168PlatformUserDataFilePath.Content = filePath;
 
                     cptRst = FlashFile.ExtractBlockDataFromHexFile(filePath, out HexDataBlocks);
@@ -479,6 +480,7 @@ namespace ElbeRen.Views.Pages.MassProduction
                             return;
                         }
                     }
+                    ViewModel.UserDataSelected = true;
                 }
                 else
                 {

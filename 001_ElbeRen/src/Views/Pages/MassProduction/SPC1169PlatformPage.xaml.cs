@@ -367,8 +367,9 @@ namespace ElbeRen.Views.Pages.MassProduction
                 string hexFilePath = ofd.FileName;
                 CptResult ext_result = new CptResult();
 
-                // set project selected flag to true
-                ViewModel.UserDataSelected = true;
+                // The project selected flag is set again only once every block of the new file
+                // has been taken.
+                ViewModel.UserDataSelected = false;
 
                 SPC1169PlatformUserDataFilePath.Content = hexFilePath;
                 // extract data
@@ -480,6 +481,7 @@ namespace ElbeRen.Views.Pages.MassProduction
                             return;
                         }
                     }
+                    ViewModel.UserDataSelected = true;
                 }
             }
             else
