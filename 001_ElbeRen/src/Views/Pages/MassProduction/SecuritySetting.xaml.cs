@@ -25,31 +25,30 @@ public partial class SecuritySetting : Window
     public static RoutedCommand SecuritySettingCommand = new RoutedCommand();
 
     /// <summary>
-    /// These buffers are static, so every SecuritySetting window shares them and they keep their
-    /// contents after a window closes. A new window starts with whatever the previous one left. The
-    /// HexDataBlocks fields below belong to each window separately.
+    /// These buffers, like the HexDataBlocks fields below, belong to each window, so a new window
+    /// starts with none of them loaded.
     /// </summary>
-    private static byte[] ConfigData = null;
-    private static byte[] OTPData = null;
+    private byte[] ConfigData = null;
+    private byte[] OTPData = null;
 
-    private static byte[] DownloadData1 = null;
-    private static byte[] DownloadData2 = null;
-    private static byte[] DownloadData3 = null;
-    private static byte[] DownloadData4 = null;
+    private byte[] DownloadData1 = null;
+    private byte[] DownloadData2 = null;
+    private byte[] DownloadData3 = null;
+    private byte[] DownloadData4 = null;
 
-    private static byte[] FlashData1 = null;
-    private static byte[] FlashData2 = null;
-    private static byte[] FlashData3 = null;
-    private static byte[] FlashData4 = null;
-    private static byte[] FlashDataOTP = null;
+    private byte[] FlashData1 = null;
+    private byte[] FlashData2 = null;
+    private byte[] FlashData3 = null;
+    private byte[] FlashData4 = null;
+    private byte[] FlashDataOTP = null;
     /// <summary>
     /// UInt32.MaxValue means no start address is known yet.
     /// </summary>
-    private static UInt32 CodeStartAddress1 = UInt32.MaxValue;
-    private static UInt32 CodeStartAddress2 = UInt32.MaxValue;
-    private static UInt32 CodeStartAddress3 = UInt32.MaxValue;
-    private static UInt32 CodeStartAddress4 = UInt32.MaxValue;
-    private static UInt32 CodeStartAddressOTP = UInt32.MaxValue;
+    private UInt32 CodeStartAddress1 = UInt32.MaxValue;
+    private UInt32 CodeStartAddress2 = UInt32.MaxValue;
+    private UInt32 CodeStartAddress3 = UInt32.MaxValue;
+    private UInt32 CodeStartAddress4 = UInt32.MaxValue;
+    private UInt32 CodeStartAddressOTP = UInt32.MaxValue;
     private IList<DataBlock>? HexDataBlocks1 = null;
     private IList<DataBlock>? HexDataBlocks2 = null;
     private IList<DataBlock>? HexDataBlocks3 = null;
