@@ -651,6 +651,9 @@ namespace elbeRen
 				{
 					reader.Close();
 				}
+				// Closes the connection too when ChangeDatabase or the query failed before a
+				// reader took it over.
+				conn.Close();
 			}
 		}
 
