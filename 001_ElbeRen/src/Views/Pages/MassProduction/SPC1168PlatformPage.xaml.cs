@@ -1149,8 +1149,8 @@ namespace ElbeRen.Views.Pages.MassProduction
 
         /// <summary>
         /// Erases the tool firmware, then programs section 1 at 0x10000000 and section 2 at
-        /// 0x10010000, each only if its data is non-null. Each step's returned text is printed and
-        /// the next step runs regardless.
+        /// 0x10010000, each only if its data is non-null. Each step's returned text is printed, and
+        /// a failed step stops the steps after it.
         /// </summary>
         void UpdateFirmware()
         {
@@ -1169,22 +1169,25 @@ namespace ElbeRen.Views.Pages.MassProduction
             this.PrintMesg("Erase Firmware ...");
             retStr = FirmwareErase.FirmwareEraseProcess();
             this.PrintMesg(retStr);
+            bool updateOk = (retStr == "Firmware Erase Ok.");
 
-            if (SPC1168PlatformBinData.FirmwareDataOfSPC1168PlatformSection1 != null)
+            if (updateOk && SPC1168PlatformBinData.FirmwareDataOfSPC1168PlatformSection1 != null)
             {
                 this.PrintMesg("Program Firmware Section1 ...");
                 retStr = FirmwareProgramSPC1168Platform.FirmwareUpdateProcess(0x10000000, SPC1168PlatformBinData.FirmwareDataOfSPC1168PlatformSection1);
                 this.PrintMesg(retStr);
+                updateOk = (retStr == "Firmware Program Ok.");
             }
 
-            if (SPC1168PlatformBinData.FirmwareDataOfSPC1168PlatformSection2 != null)
+            if (updateOk && SPC1168PlatformBinData.FirmwareDataOfSPC1168PlatformSection2 != null)
             {
                 this.PrintMesg("Program Firmware Section2 ...");
                 retStr = FirmwareProgramSPC1168Platform.FirmwareUpdateProcess(0x10010000, SPC1168PlatformBinData.FirmwareDataOfSPC1168PlatformSection2);
                 this.PrintMesg(retStr);
+                updateOk = (retStr == "Firmware Program Ok.");
             }
 
-            this.StopProgressBar(100);
+            this.StopProgressBar(updateOk ? 100 : 10);
             System.Threading.Monitor.Exit(SerialPortClass.downloadLocker);
             ViewModel.NoProgressIsOnTheWay = true;
             return;

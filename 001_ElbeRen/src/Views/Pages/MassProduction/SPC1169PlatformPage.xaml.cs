@@ -1488,23 +1488,26 @@ namespace ElbeRen.Views.Pages.MassProduction
             PrintMesg("Erase Firmware ...");
             erase_result = FirmwareErase.FirmwareEraseProcess();
             PrintMesg(erase_result);
+            bool update_ok = (erase_result == "Firmware Erase Ok.");
 
             // A missing section is skipped silently, and each step's result text is printed as
-            // returned.
-            if (SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection1 != null)
+            // returned; a failed step stops the steps after it.
+            if (update_ok && SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection1 != null)
             {
                 PrintMesg("Program Firmware Section1 ...");
                 erase_result = FirmwareProgramSPC1169Platform.FirmwareUpdateProcess(0x10000000, SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection1);
                 PrintMesg(erase_result);
+                update_ok = (erase_result == "Firmware Program Ok.");
             }
 
-            if (SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection2 != null)
+            if (update_ok && SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection2 != null)
             {
                 PrintMesg("Program Firmware Section2 ...");
                 erase_result = FirmwareProgramSPC1169Platform.FirmwareUpdateProcess(0x10010000, SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection2);
                 PrintMesg(erase_result);
+                update_ok = (erase_result == "Firmware Program Ok.");
             }
-            StopProgressBar(100);
+            StopProgressBar(update_ok ? 100 : 10);
             Monitor.Exit(SerialPortClass.downloadLocker);
             ViewModel.NoProgressIsOnTheWay = true;
         }
