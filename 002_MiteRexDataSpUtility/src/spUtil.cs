@@ -103,13 +103,10 @@ namespace MiteRex.Data.SpUtility
 						{
 							// Database and procedure names match case-insensitively here; a
 							// database element without a name attribute throws on ToLower.
-							if(reader.GetAttribute("name").ToLower()==dbName.ToLower())
-								foundDBNode=true;
+							foundDBNode = reader.GetAttribute("name").ToLower()==dbName.ToLower();
 						}
-						// Once the database matches, the flag stays set, so a later database
-						// element in the file does not clear it; a same-named procedure under a
-						// following database can still match if the wanted one was not found
-						// first.
+						// Every database element sets the flag anew, so only a procedure under
+						// the wanted database matches.
 						if(foundDBNode==true)
 						{
 							if(reader.Name.Equals(sprocTag))
@@ -218,9 +215,10 @@ namespace MiteRex.Data.SpUtility
 						}
 					}
 
-					// Reading stops at the closing tag of the first matched sproc; if no sproc
-					// matched, the command is returned with no parameters.
-					if(reader.NodeType==XmlNodeType.EndElement)
+					// Reading stops at the closing tag of the first matched sproc, or at the sproc
+					// itself when it is self-closing; if no sproc matched, the command is returned
+					// with no parameters.
+					if(reader.NodeType==XmlNodeType.EndElement || reader.IsEmptyElement)
 						if((foundSPNode !=false) &&
 							(reader.Name.Equals(sprocTag)))
 								break;	
@@ -267,8 +265,7 @@ namespace MiteRex.Data.SpUtility
 					{
 						if(reader.Name.Equals(databaseTag))
 						{
-							if(reader.GetAttribute("name").ToLower()==dbName.ToLower())
-								foundDBNode=true;
+							foundDBNode = reader.GetAttribute("name").ToLower()==dbName.ToLower();
 						}
 						if(foundDBNode==true)
 						{
@@ -350,18 +347,18 @@ namespace MiteRex.Data.SpUtility
 							}
 						}
 					}
-					//reached the end of the param-node
-					if(reader.NodeType==XmlNodeType.EndElement)
+					//reached the end of the param-node, or of the sproc-node
+					if(reader.NodeType==XmlNodeType.EndElement || reader.IsEmptyElement)
 						if((foundSPNode !=false) &&
-							(foundParam != false) &&
-							(reader.Name.Equals(paramTag)))
+							(((foundParam != false) && (reader.Name.Equals(paramTag))) ||
+							(reader.Name.Equals(sprocTag))))
 							break;	
 
 
 				}
-				// If no matching param was found, param is null and this throws
-				// NullReferenceException instead of returning null.
-				param.Value=value;
+				// If no matching param was found, param is null and null is returned.
+				if(param!=null)
+					param.Value=value;
 				return param;
 
 			} 
@@ -405,8 +402,7 @@ namespace MiteRex.Data.SpUtility
 					{
 						if(reader.Name.Equals(databaseTag))
 						{
-							if(reader.GetAttribute("name").ToLower()==dbName.ToLower())
-								foundDBNode=true;
+							foundDBNode = reader.GetAttribute("name").ToLower()==dbName.ToLower();
 						}
 						if(foundDBNode==true)
 						{
@@ -426,7 +422,7 @@ namespace MiteRex.Data.SpUtility
 						}
 					}
 					// om vi nått slutet av nodesektionen avbryt
-					if(reader.NodeType==XmlNodeType.EndElement)
+					if(reader.NodeType==XmlNodeType.EndElement || reader.IsEmptyElement)
 						if((foundSPNode !=false) &&
 							(reader.Name.Equals(sprocTag)))
 							break;
@@ -474,8 +470,7 @@ namespace MiteRex.Data.SpUtility
 						{
 							// Unlike the SqlClient methods, the database name match here is
 							// case-sensitive.
-							if(reader.GetAttribute("name")==dbName)
-								foundDBNode=true;
+							foundDBNode = reader.GetAttribute("name")==dbName;
 						}
 						if(foundDBNode==true)
 						{
@@ -543,7 +538,7 @@ namespace MiteRex.Data.SpUtility
 					// if we have reached the end of the node-section
 					// and if the section contains the sproc-that 
 					// we seek then break
-					if(reader.NodeType==XmlNodeType.EndElement)
+					if(reader.NodeType==XmlNodeType.EndElement || reader.IsEmptyElement)
 						if((foundSPNode !=false) &&
 							(reader.Name.Equals(sprocTag)))
 							break;	

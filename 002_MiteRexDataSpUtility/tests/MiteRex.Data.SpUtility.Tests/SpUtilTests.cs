@@ -80,12 +80,16 @@ public class SpUtilTests
 	}
 
 	[Fact]
-	public void AProcedureUnderAnotherDatabaseIsNotTaken()
+	public void OnlyTheWantedProcedureUnderTheWantedDatabaseIsTaken()
 	{
 		spUtil util = new spUtil(Config, "Shop");
 
 		Assert.Empty(util.GenerateCmd("Report", new NameValueCollection(), null).Parameters);
 		Assert.Empty(util.GetParameterNames("Report"));
+		// Ping has no parameters: its self-closing element ends it before CancelOrder's.
+		Assert.Empty(util.GenerateCmd("Ping").Parameters);
+		Assert.Empty(util.GetParameterNames("Ping"));
+		Assert.Null(util.GenerateParameter("Ping", "@OrderId", 1));
 	}
 
 	[Fact]
