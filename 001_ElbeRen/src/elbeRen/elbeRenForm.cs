@@ -558,13 +558,13 @@ namespace elbeRen
 
 		private void btnOK_Click(object sender, System.EventArgs e)
 		{
-			System.Windows.Forms.DialogResult intResult;
+			System.Windows.Forms.DialogResult result;
 
 			//set the initial directory
 			dlgSave.InitialDirectory = Directory.GetCurrentDirectory();
-			intResult = this.dlgSave.ShowDialog();
+			result = this.dlgSave.ShowDialog();
 			// Skapa konfigurationsfilen utifrån den genererade tabellen
-			if (intResult == DialogResult.OK)
+			if (result == DialogResult.OK)
 			{
 				// Parameters are reloaded only when the list selection changed since the last
 				// load, so the file matches the current selection without a second query for the
@@ -579,11 +579,11 @@ namespace elbeRen
 
 		private void btnLogin_Click(object sender, System.EventArgs e)
 		{
-			DialogResult intResult;
+			DialogResult result;
 			LogonForm frmLogon = new LogonForm();
 
-			intResult = frmLogon.ShowDialog();
-			if (intResult == DialogResult.OK)
+			result = frmLogon.ShowDialog();
+			if (result == DialogResult.OK)
 			{
 				// The three Logininfo entries are used as server, user ID and password, in that
 				// order.
@@ -677,7 +677,7 @@ namespace elbeRen
 			SqlDataAdapter da = new SqlDataAdapter();
 			System.Collections.ICollection colls;
 			int c = 0;
-			StringBuilder xStr = new StringBuilder();
+			StringBuilder paramNames = new StringBuilder();
 			SqlCommand cmd = new SqlCommand();
 
 			colls = lstProcedures.SelectedItems;
@@ -689,17 +689,17 @@ namespace elbeRen
 				// Om sista index i samlingen byggs en sträng av parameternamn med kommatecken mellan elementen
 				if (c == colls.Count)
 				{
-					xStr.Append(pName);
+					paramNames.Append(pName);
 				}
 				else
 				{
-					xStr.Append(pName + ", ");
+					paramNames.Append(pName + ", ");
 				}
 			}
 
 			// With nothing selected the IN list is empty, the statement fails, and the error is
 			// shown in the catch below while ds keeps its previous contents.
-			string selectCommand = "SELECT o.name AS SpName, c.name AS Name, CAST(c.isnullable AS bit) AS Nullable, " + "t.name AS Type, c.length AS Size, CAST(c.isoutparam AS bit) AS OutParam, c.xprec AS 'Precision', c.xscale AS Scale FROM sysobjects o INNER JOIN syscolumns c ON o.id = c.id INNER JOIN systypes t " + "ON c.xtype = t.xtype WHERE o.name IN (" + xStr.ToString() + ") ORDER BY o.name, c.colorder";
+			string selectCommand = "SELECT o.name AS SpName, c.name AS Name, CAST(c.isnullable AS bit) AS Nullable, " + "t.name AS Type, c.length AS Size, CAST(c.isoutparam AS bit) AS OutParam, c.xprec AS 'Precision', c.xscale AS Scale FROM sysobjects o INNER JOIN syscolumns c ON o.id = c.id INNER JOIN systypes t " + "ON c.xtype = t.xtype WHERE o.name IN (" + paramNames.ToString() + ") ORDER BY o.name, c.colorder";
 
 			try
 			{
@@ -735,14 +735,12 @@ namespace elbeRen
 			Tree.Nodes.Clear();
 			System.Collections.ICollection colls;
 			System.Windows.Forms.TreeNode node;
-			Object col;
 			TreeNode tn = new System.Windows.Forms.TreeNode("Procedurer");
 			colls = lstProcedures.SelectedItems;
 			TreeNode nd;
 
-			foreach (Object col_loopVariable in colls)
+			foreach (Object col in colls)
 			{
-				col = col_loopVariable;
 				node = new System.Windows.Forms.TreeNode(col.ToString());
 				// Rows come from a fresh query every time, so the tree is rebuilt from scratch and
 				// Nodes.Clear above keeps the previous tree from piling up.
