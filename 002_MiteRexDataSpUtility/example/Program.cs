@@ -9,16 +9,16 @@ class Program
 {
 	static void Main(string[] args)
 	{
-		string[] a = args.Length > 0 ? args : new[] { AppDomain.CurrentDomain.BaseDirectory + "params.config", "Shop", "AddOrder", "@CustomerId=7", "@Amount=99.50", "@Note=" };
+		string[] arguments = args.Length > 0 ? args : new[] { AppDomain.CurrentDomain.BaseDirectory + "params.config", "Shop", "AddOrder", "@CustomerId=7", "@Amount=99.50", "@Note=" };
 		NameValueCollection values = new NameValueCollection();
-		for (int i = 3; i < a.Length; i++)
+		for (int i = 3; i < arguments.Length; i++)
 		{
-			int eq = a[i].IndexOf('=');
-			values.Add(a[i].Substring(0, eq), a[i].Substring(eq + 1));
+			int eq = arguments[i].IndexOf('=');
+			values.Add(arguments[i].Substring(0, eq), arguments[i].Substring(eq + 1));
 		}
 
-		spUtil util = new spUtil(a[0], a.Length > 1 ? a[1] : "Shop");
-		SqlCommand cmd = util.GenerateCmd(a.Length > 2 ? a[2] : "AddOrder", values, null);
+		spUtil util = new spUtil(arguments[0], arguments.Length > 1 ? arguments[1] : "Shop");
+		SqlCommand cmd = util.GenerateCmd(arguments.Length > 2 ? arguments[2] : "AddOrder", values, null);
 
 		Console.WriteLine("CommandText: " + cmd.CommandText);
 		Console.WriteLine("CommandType: " + cmd.CommandType);
