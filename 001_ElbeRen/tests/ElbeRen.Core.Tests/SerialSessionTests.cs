@@ -9,7 +9,7 @@ using Xunit;
 namespace ElbeRen.Core.Tests
 {
     /// <summary>
-    /// The first commit's firmware session and the core's exchanges, over a pty pair against the
+    /// The firmware session and the core's exchanges, over a pty pair against the
     /// device stand-in. They share SerialPortClass.currentPort, so they run one after another.
     /// </summary>
     public sealed class SerialSessionTests : IDisposable
