@@ -79,7 +79,7 @@ namespace ElbeRen.Firmware
                 UInt32 totalLen = (uint)FirmwareData.Length;//升级文件长度
                 byte[] addr_buff = new byte[4];//4字节的地址
                 byte[] cnt_buff = new byte[4];//4字节的长度
-                byte[] rcvBuff = null;// 返回数据
+                byte[] sendBuff = null;// 发送数据
                 byte ret = 0;
                 int dataBlockSize = 256;//每次发送数据长度
 
@@ -92,11 +92,11 @@ namespace ElbeRen.Firmware
 
                 #region CMD 0x7F可以是PC端发送，也可以TARGET发送
                 //第1个命令：发送0x7F  //发送升级命令 
-                rcvBuff = new byte[] { 0X7F };
+                sendBuff = new byte[] { 0X7F };
                 // Every step expects 0x79 as its acknowledge; any other reply ends the session
                 // with that step's message.
-                ret = SerialPortClass.Dispatch(rcvBuff, 2000);
-                if (ret != 0x79)
+                ret = SerialPortClass.Dispatch(sendBuff, 2000);
+                if (ret != (byte)Responses.ACK)
                 {
                     errMsg = "CMD '0x7F' No ACK";
                     return errMsg;
@@ -108,9 +108,9 @@ namespace ElbeRen.Firmware
                 {
                     // As in every command here, the second byte is the bitwise complement of the
                     // first (0x03 ^ 0xFF = 0xFC).
-                    rcvBuff = new byte[] { 0x03, 0xFC };
-                    ret = SerialPortClass.Dispatch(rcvBuff, 2000);
-                    if (ret != 0x79)
+                    sendBuff = new byte[] { 0x03, 0xFC };
+                    ret = SerialPortClass.Dispatch(sendBuff, 2000);
+                    if (ret != (byte)Responses.ACK)
                     {
                         errMsg = "CMD '0x03' No ACK";
                         return errMsg;
@@ -122,7 +122,7 @@ namespace ElbeRen.Firmware
                     int length = 7;//Read返回值的长度
 
                     byte[] data = new byte[length];
-                    byte length2 = 0x04;//根据用户手册返回参数为AABB5566时，长度为0x04
+                    byte protectionDataLength = 0x04;//根据用户手册返回参数为AABB5566时，长度为0x04
 
                     //判断串口数据长度
                     while (SerialPortClass.currentPort.BytesToRead != length && TimeOut++ < 400) //一次读取的串口中超时时间为2秒
@@ -142,7 +142,7 @@ namespace ElbeRen.Firmware
                     // The reply must start with the count 4 and end with the 0x79 acknowledge. Any
                     // set bit in the second byte counts as protection enabled, so only 0x00 lets
                     // programming go on.
-                    if (data[length - 1] == 0x79 && data[0] == length2)
+                    if (data[length - 1] == (byte)Responses.ACK && data[0] == protectionDataLength)
                     {
                         //检测读保护功能 
                         //固件参数是AABB5566表示解除保护功能，现在显然是AABB5566，所以第[1]位都为0
@@ -179,7 +179,7 @@ namespace ElbeRen.Firmware
                 //发送数据,使用新的串口数据分析和发送算法
                 dataExtractor = new DataExtractor();
 
-                result = (CptResult)dataExtractor.Add(FirmwareData);
+                result = dataExtractor.Add(FirmwareData);
 
                 // A failure while loading the image stops before the first write command.
                 if (result.ErrorOccurred)
@@ -193,10 +193,10 @@ namespace ElbeRen.Firmware
                 while (dataExtractor.HasData())
                 {
                     //发送'0x31'	//发送写内存命令
-                    rcvBuff = new byte[] { 0x31, 0xCE };
+                    sendBuff = new byte[] { 0x31, 0xCE };
                     // The write command waits up to 5 s for its acknowledge.
-                    ret = SerialPortClass.Dispatch(rcvBuff, 5000);
-                    if (ret != 0x79)
+                    ret = SerialPortClass.Dispatch(sendBuff, 5000);
+                    if (ret != (byte)Responses.ACK)
                     {
                         errMsg = "CMD '0x31' No ACK";
 
@@ -211,10 +211,10 @@ namespace ElbeRen.Firmware
                     // The address was packed least significant byte first, so 0x08001000 goes out
                     // as 00 10 00 08; this checksum covers only those four bytes.
                     SendDataCs = DataStructure.CalculateChecksum(addr_buff);
-                    rcvBuff = new byte[] { addr_buff[0], addr_buff[1], addr_buff[2], addr_buff[3], SendDataCs };
+                    sendBuff = new byte[] { addr_buff[0], addr_buff[1], addr_buff[2], addr_buff[3], SendDataCs };
 
-                    ret = SerialPortClass.Dispatch(rcvBuff, 2000);
-                    if (ret != 0x79)
+                    ret = SerialPortClass.Dispatch(sendBuff, 2000);
+                    if (ret != (byte)Responses.ACK)
                     {
                         errMsg = "Address followed '0x31' CMD No ACK";
                         return errMsg;
@@ -234,7 +234,7 @@ namespace ElbeRen.Firmware
                     //发送数据命令
                     ret = SerialPortClass.Dispatch(PacketData.ToArray(), 10000);
                     // The data packet was given the longest wait, 10 s, to be acknowledged.
-                    if (ret != 0x79)
+                    if (ret != (byte)Responses.ACK)
                     {
                         errMsg = "Data followed '0x31' CMD No ACK";
                         return errMsg;
@@ -245,7 +245,7 @@ namespace ElbeRen.Firmware
                     addr += (uint)bufData.Length;
                 }
 
-                int length_ = FirmwareData.Length;
+                int remainingLength = FirmwareData.Length;
                 int PacketLength = 0;
                 List<byte> data_read = new List<byte>();
                 // Read-back restarts at the caller's start address and walks the padded length in
@@ -254,14 +254,14 @@ namespace ElbeRen.Firmware
                 //读出数据
                 do
                 {
-                    PacketLength = (length_ > dataBlockSize) ? dataBlockSize : length_;
+                    PacketLength = (remainingLength > dataBlockSize) ? dataBlockSize : remainingLength;
                     byte[] data_buff = new byte[PacketLength];
 
                     //第4个命令：0x11 读内存数据
                     //发送命令
-                    rcvBuff = new byte[] { 0x11, 0xEE };
-                    ret = SerialPortClass.Dispatch(rcvBuff, 2000);
-                    if (ret != 0x79)
+                    sendBuff = new byte[] { 0x11, 0xEE };
+                    ret = SerialPortClass.Dispatch(sendBuff, 2000);
+                    if (ret != (byte)Responses.ACK)
                     {
                         errMsg = "CMD '0x11' No ACK";
                         return errMsg;
@@ -284,10 +284,10 @@ namespace ElbeRen.Firmware
                     Data.Add(SendDataCs);
 
 
-                    rcvBuff = Data.ToArray();
+                    sendBuff = Data.ToArray();
 
-                    ret = SerialPortClass.Dispatch(rcvBuff, 2000);
-                    if (ret != 0x79)
+                    ret = SerialPortClass.Dispatch(sendBuff, 2000);
+                    if (ret != (byte)Responses.ACK)
                     {
                         errMsg = "Address followed '0x11' CMD No ACK";
                         return errMsg;
@@ -312,9 +312,9 @@ namespace ElbeRen.Firmware
                     data_read.AddRange(data_buff);
 
                     addr += (uint)PacketLength;
-                    length_ -= PacketLength;
+                    remainingLength -= PacketLength;
 
-                } while (length_ > 0);
+                } while (remainingLength > 0);
 
 
                 // Reached only when every block was written and read back with no failed
