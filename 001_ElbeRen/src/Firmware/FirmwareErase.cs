@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using ElbeRen.GenDataStruct;
 using ElbeRen.SerialPort;
 
 namespace ElbeRen.Firmware
@@ -34,15 +35,15 @@ namespace ElbeRen.Firmware
 
                 SerialPortClass.FlushSerialPortBuffers();
 
-                if (SerialPortClass.Dispatch(new byte[] { 0x7F }, 2000) != 0x79)
+                if (SerialPortClass.Dispatch(new byte[] { 0x7F }, 2000) != (byte)Responses.ACK)
                 {
                     msg = "CMD '0x7F' No ACK";
                 }
-                else if (SerialPortClass.Dispatch(new byte[] { 0x43, 0xBC }, 2000) != 0x79)
+                else if (SerialPortClass.Dispatch(new byte[] { 0x43, 0xBC }, 2000) != (byte)Responses.ACK)
                 {
                     msg = "CMD '0x43' No ACK";
                 }
-                else if (SerialPortClass.Dispatch(new byte[] { 0xFF, 0x00 }, 10000) != 0x79)
+                else if (SerialPortClass.Dispatch(new byte[] { 0xFF, 0x00 }, 10000) != (byte)Responses.ACK)
                 {
                     msg = "Global erase followed '0x43' CMD No ACK";
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using ElbeRen.GenDataStruct;
 
 namespace ElbeRen.SerialPort
 {
@@ -68,7 +69,7 @@ namespace ElbeRen.SerialPort
         public static byte Dispatch(byte[] frame, ref List<byte> reply, int timeoutMs)
         {
             byte ack = Dispatch(frame, timeoutMs);
-            if (ack != 0x79)
+            if (ack != (byte)Responses.ACK)
             {
                 return ack;
             }

@@ -7,6 +7,7 @@ using Wpf.Ui.Controls;
 using System.Windows.Media;
 using ElbeRen.Boot;
 using ElbeRen.FuncStatus;
+using ElbeRen.GenDataStruct;
 using ElbeRen.Views.Windows;
 using System.Windows.Input;
 using System.Threading;
@@ -172,7 +173,7 @@ public partial class SPM0916Page : Page, INavigableView<SPM0916ViewModel>
                     buff = new byte[] { 0x31, 0xCE };
                     rsp = SerialPortClass.Dispatch(buff, 2000);
                     // Any reply other than 0x79 from Dispatch shows the link as not connected.
-                    if(rsp != 0x79)
+                    if(rsp != (byte)Responses.ACK)
                     {
                         connected = false;
                     }
