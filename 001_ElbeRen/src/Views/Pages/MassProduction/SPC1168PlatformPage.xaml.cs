@@ -172,7 +172,7 @@ namespace ElbeRen.Views.Pages.MassProduction
             Application.Current.Dispatcher.Invoke(() =>
             {
                 SPC1168PlatformProgressBar.IsIndeterminate = false;
-                SPC1168PlatformProgressBar.Value = (double)(val);
+                SPC1168PlatformProgressBar.Value = val;
             });
         }
 
@@ -522,7 +522,7 @@ namespace ElbeRen.Views.Pages.MassProduction
 
                 // The transfer runs on a new thread so the UI stays responsive. A second start
                 // while one runs is refused by downloadLocker.
-                DownloadUserDataProcThread = new System.Threading.Thread(this.SPC1169PlatformDownloadUserDataProcess);
+                DownloadUserDataProcThread = new System.Threading.Thread(this.SPC1168PlatformDownloadUserDataProcess);
                 DownloadUserDataProcThread.Start();
             }
             catch (Exception exc)
@@ -536,7 +536,7 @@ namespace ElbeRen.Views.Pages.MassProduction
             e.CanExecute = true;
         }
 
-        private void SPC1169PlatformDownloadUserDataProcess()
+        private void SPC1168PlatformDownloadUserDataProcess()
         {
             CptResult cptRst = new CptResult();
 
@@ -645,7 +645,6 @@ namespace ElbeRen.Views.Pages.MassProduction
                     byte[] cmdData = new byte[4];
                     byte ack;
                     DataExtractor dataExtractor = new DataExtractor();
-                    List<byte> allDatas = new List<byte>();
                     int pyldSz = 256;
 
                     #region Program Internal Flash
@@ -685,10 +684,8 @@ namespace ElbeRen.Views.Pages.MassProduction
 
                     /* 发送工程信息 */
                     {
-                        allDatas = new List<byte>();
-                        allDatas.AddRange(projInfoByteList.ToArray());
                         dataExtractor = new DataExtractor();
-                        cptRst = dataExtractor.Add(allDatas.ToArray());
+                        cptRst = dataExtractor.Add(projInfoByteList.ToArray());
                         if (cptRst.ErrorOccurred == true) { this.PrintMesg("DataExtractor add data error!"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
                         downloadAddr = 0x00000000;
                         while (dataExtractor.HasData() == true)
@@ -716,21 +713,21 @@ namespace ElbeRen.Views.Pages.MassProduction
                             // payload, then a checksum over both. That byte covers 1 to 256 bytes
                             // as 0x00 to 0xFF, so pyldSz must stay at or below 256. A 28-byte
                             // chunk is sent with 0x1B.
-                            List<byte> tmpb = new List<byte>();
-                            byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                            tmpb.Add((byte)(tmpd.Length - 1));
-                            tmpb.AddRange(tmpd);
-                            byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                            tmpb.Add(tmpcs);
+                            List<byte> dataBuffer = new List<byte>();
+                            byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                            dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                            dataBuffer.AddRange(chunkBuffer);
+                            byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                            dataBuffer.Add(dataCheckSum);
                             // A NACK on the project info data can also mean a project with this
                             // name is already stored on the tool.
-                            ack = SerialPortClass.Dispatch(tmpb.ToArray(), 5000);
+                            ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Project Info - No ACK or the project has already existed in the tool, please Change the project name."); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
                             // Advance by the bytes actually taken, so chunks stay contiguous. A
                             // 600-byte block at 0x10000000 split 256/256/88 lands at 0x10000000,
                             // 0x10000100 and 0x10000200.
-                            downloadAddr += (UInt32)(tmpd.Length);
+                            downloadAddr += (UInt32)(chunkBuffer.Length);
                         }
                     }
 
@@ -758,16 +755,16 @@ namespace ElbeRen.Views.Pages.MassProduction
                                 if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Raw Data - send addr No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
 
-                                List<byte> tmpb = new List<byte>();
-                                byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                                tmpb.Add((byte)(tmpd.Length - 1));
-                                tmpb.AddRange(tmpd);
-                                byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                                tmpb.Add(tmpcs);
-                                ack = SerialPortClass.Dispatch(tmpb.ToArray(), 2000);
+                                List<byte> dataBuffer = new List<byte>();
+                                byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                                dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                                dataBuffer.AddRange(chunkBuffer);
+                                byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                                dataBuffer.Add(dataCheckSum);
+                                ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 2000);
                                 if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Raw Data - send data No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
-                                downloadAddr += (UInt32)(tmpd.Length);
+                                downloadAddr += (UInt32)(chunkBuffer.Length);
                             }
                         }
                     }
@@ -794,16 +791,16 @@ namespace ElbeRen.Views.Pages.MassProduction
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Data Info - send addr No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
 
-                            List<byte> tmpb = new List<byte>();
-                            byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                            tmpb.Add((byte)(tmpd.Length - 1));
-                            tmpb.AddRange(tmpd);
-                            byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                            tmpb.Add(tmpcs);
-                            ack = SerialPortClass.Dispatch(tmpb.ToArray(), 5000);
+                            List<byte> dataBuffer = new List<byte>();
+                            byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                            dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                            dataBuffer.AddRange(chunkBuffer);
+                            byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                            dataBuffer.Add(dataCheckSum);
+                            ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Data Info - send data No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
-                            downloadAddr += (UInt32)(tmpd.Length);
+                            downloadAddr += (UInt32)(chunkBuffer.Length);
                         }
                     }
 
@@ -830,16 +827,16 @@ namespace ElbeRen.Views.Pages.MassProduction
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download OTP Info - send addr No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
 
-                            List<byte> tmpb = new List<byte>();
-                            byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                            tmpb.Add((byte)(tmpd.Length - 1));
-                            tmpb.AddRange(tmpd);
-                            byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                            tmpb.Add(tmpcs);
-                            ack = SerialPortClass.Dispatch(tmpb.ToArray(), 5000);
+                            List<byte> dataBuffer = new List<byte>();
+                            byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                            dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                            dataBuffer.AddRange(chunkBuffer);
+                            byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                            dataBuffer.Add(dataCheckSum);
+                            ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download OTP Info - send data No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
-                            downloadAddr += (UInt32)(tmpd.Length);
+                            downloadAddr += (UInt32)(chunkBuffer.Length);
                         }
                     }
 
@@ -866,16 +863,16 @@ namespace ElbeRen.Views.Pages.MassProduction
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download RND Info - send addr No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
 
-                            List<byte> tmpb = new List<byte>();
-                            byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                            tmpb.Add((byte)(tmpd.Length - 1));
-                            tmpb.AddRange(tmpd);
-                            byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                            tmpb.Add(tmpcs);
-                            ack = SerialPortClass.Dispatch(tmpb.ToArray(), 3000);
+                            List<byte> dataBuffer = new List<byte>();
+                            byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                            dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                            dataBuffer.AddRange(chunkBuffer);
+                            byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                            dataBuffer.Add(dataCheckSum);
+                            ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 3000);
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download RND Info - send data No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
-                            downloadAddr += (UInt32)(tmpd.Length);
+                            downloadAddr += (UInt32)(chunkBuffer.Length);
                         }
                     }
 
@@ -902,16 +899,16 @@ namespace ElbeRen.Views.Pages.MassProduction
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Config Info - send addr No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
 
-                            List<byte> tmpb = new List<byte>();
-                            byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                            tmpb.Add((byte)(tmpd.Length - 1));
-                            tmpb.AddRange(tmpd);
-                            byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                            tmpb.Add(tmpcs);
-                            ack = SerialPortClass.Dispatch(tmpb.ToArray(), 5000);
+                            List<byte> dataBuffer = new List<byte>();
+                            byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                            dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                            dataBuffer.AddRange(chunkBuffer);
+                            byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                            dataBuffer.Add(dataCheckSum);
+                            ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
                             if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Config Info - send data No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
-                            downloadAddr += (UInt32)(tmpd.Length);
+                            downloadAddr += (UInt32)(chunkBuffer.Length);
                         }
                     }
 
@@ -1059,16 +1056,16 @@ namespace ElbeRen.Views.Pages.MassProduction
                         if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Raw Data - send addr No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
 
-                        List<byte> tmpb = new List<byte>();
-                        byte[] tmpd = dataExtractor.GetData((UInt32)pyldSz);
-                        tmpb.Add((byte)(tmpd.Length - 1));
-                        tmpb.AddRange(tmpd);
-                        byte tmpcs = DataStructure.CalculateChecksum(tmpb.ToArray());
-                        tmpb.Add(tmpcs);
-                        ack = SerialPortClass.Dispatch(tmpb.ToArray(), 5000);
+                        List<byte> dataBuffer = new List<byte>();
+                        byte[] chunkBuffer = dataExtractor.GetData((UInt32)pyldSz);
+                        dataBuffer.Add((byte)(chunkBuffer.Length - 1));
+                        dataBuffer.AddRange(chunkBuffer);
+                        byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
+                        dataBuffer.Add(dataCheckSum);
+                        ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
                         if (ack != (byte)Responses.ACK) { this.PrintMesg("Download Raw Data - send data No ACK"); this.StopProgressBar(10); ViewModel.NoProgressIsOnTheWay = true; return; }
 
-                        downloadAddr += (UInt32)(tmpd.Length);
+                        downloadAddr += (UInt32)(chunkBuffer.Length);
                     }
                 }
 
