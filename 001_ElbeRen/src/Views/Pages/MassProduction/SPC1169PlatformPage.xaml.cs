@@ -550,7 +550,7 @@ namespace ElbeRen.Views.Pages.MassProduction
             DataExtractor dataSource = new DataExtractor();
             byte[] addrLowHigh = new byte[4];
             byte[] sendbuffer = new byte[4];
-            byte receiveByte2 = 0;
+            byte ack = 0;
             uint address = 0;
             CptResult result = new CptResult();
             int chunkSize = 256;
@@ -612,8 +612,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         // Every transfer starts with a two-byte command whose second byte is the
                         // first inverted (0x31 + 0xCE = 0xFF). The programmer answers 0x79 as ACK;
                         // any other byte aborts the whole transfer.
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("Download Raw Data - 0x31 No ACK");
                             StopProgressBar(10);
@@ -638,8 +638,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             addrCheckSum
                         };
 
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("Download Raw Data - send addr No ACK");
                             StopProgressBar(10);
@@ -662,8 +662,8 @@ namespace ElbeRen.Views.Pages.MassProduction
 
                         // Data chunks get 5 s for the ACK, against 2 s for the command and address
                         // frames.
-                        receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("Download Raw Data - send data No ACK");
                             StopProgressBar(10);
@@ -684,8 +684,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                 };
                 // The 0x99 0x66 exit is sent only after every chunk was ACKed. Any failure returns
                 // before it.
-                receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                if (receiveByte2 != 0x79)
+                ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                if (ack != (byte)Responses.ACK)
                 {
                     PrintMesg("Exit Download Mode - No ACK");
                     StopProgressBar(10);
@@ -697,9 +697,9 @@ namespace ElbeRen.Views.Pages.MassProduction
                 StopProgressBar(100);
                 // Program user data flow end
             }
-            catch (Exception e_)
+            catch (Exception ex)
             {
-                PrintMesg("Details: " + e_.Message);
+                PrintMesg("Details: " + ex.Message);
                 StopProgressBar(10);
                 ViewModel.NoProgressIsOnTheWay = true;
                 return;
@@ -859,7 +859,7 @@ namespace ElbeRen.Views.Pages.MassProduction
 
                     // flash cff data crc
                     crc = DataStructure.do_crc32(ConfigData, (uint)ConfigData.Length, 0xEDB88320);
-                    // First CRC covers only ConfigData. The second, at 856, covers flag, length,
+                    // First CRC covers only ConfigData. The second covers flag, length,
                     // data and this first CRC.
                     newFlashCfgData.AddRange(BitConverter.GetBytes(crc));
 
@@ -886,11 +886,11 @@ namespace ElbeRen.Views.Pages.MassProduction
                     // Jump flag
                     rndData.AddRange(BitConverter.GetBytes(1530u));
                     // (4bytes) Rnd
-                    uint tmp = Convert.ToUInt32(ViewModel.RNDCodeContent.Trim(), 16);
+                    uint rndCode = Convert.ToUInt32(ViewModel.RNDCodeContent.Trim(), 16);
                     // RNDCodeContent is parsed as hexadecimal, with an optional 0x prefix allowed.
                     // Text that is not hex, or a value above 0xFFFFFFFF, throws. The outer catch
                     // reports it before the device is touched.
-                    rndData.AddRange(BitConverter.GetBytes(tmp));
+                    rndData.AddRange(BitConverter.GetBytes(rndCode));
                     crc = DataStructure.do_crc32(rndData.ToArray(), (uint)rndData.Count, 0xEDB88320);
                     rndData.AddRange(BitConverter.GetBytes(crc));
                     // resv (4bytes)
@@ -904,7 +904,7 @@ namespace ElbeRen.Views.Pages.MassProduction
                 DataExtractor dataSource = new DataExtractor();
                 byte[] addrLowHigh = new byte[4];
                 byte[] sendbuffer = new byte[4];
-                byte receiveByte2 = 0;
+                byte ack = 0;
                 int chunkSize = 256;
 
                 // modify Write buffer size and filter data
@@ -930,8 +930,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                 };
                 // Queries the programmer before writing. The message reports a NACK as a volume
                 // error or a full user-code region.
-                receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                if (receiveByte2 != 0x79)
+                ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                if (ack != (byte)Responses.ACK)
                 {
                     PrintMesg("Get tool volume error or user code region is full");
                     StopProgressBar(10);
@@ -960,8 +960,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         0x31,
                         0xCE
                     };
-                    receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         PrintMesg("Download Project Info - 0x31 No ACK");
                         StopProgressBar(10);
@@ -984,8 +984,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         addrCheckSum
                     };
 
-                    receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         PrintMesg("Download Project Info - send addr No ACK");
                         StopProgressBar(10);
@@ -1002,8 +1002,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                     byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
                     dataBuffer.Add(dataCheckSum);
 
-                    receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         // A NACK on the project info data may mean the name already exists in the
                         // programmer, which is why the file name doubles as the project name.
@@ -1039,8 +1039,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             0x31,
                             0xCE
                         };
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1063,8 +1063,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             addrCheckSum
                         };
 
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1081,8 +1081,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
                         dataBuffer.Add(dataCheckSum);
 
-                        receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1115,8 +1115,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         0x31,
                         0xCE
                     };
-                    receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         PrintMesg("No ACK");
                         StopProgressBar(10);
@@ -1139,8 +1139,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         addrCheckSum
                     };
 
-                    receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         PrintMesg("No ACK");
                         StopProgressBar(10);
@@ -1157,8 +1157,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                     byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
                     dataBuffer.Add(dataCheckSum);
 
-                    receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         PrintMesg("No ACK");
                         StopProgressBar(10);
@@ -1192,8 +1192,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             0x31,
                             0xCE
                         };
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1216,8 +1216,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             addrCheckSum
                         };
 
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1234,8 +1234,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
                         dataBuffer.Add(dataCheckSum);
 
-                        receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1270,8 +1270,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             0x31,
                             0xCE
                         };
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1294,8 +1294,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             addrCheckSum
                         };
 
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1313,8 +1313,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         dataBuffer.Add(dataCheckSum);
 
                         // This data ACK is awaited 3 s, against 5 s for the other data chunks.
-                        receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 3000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 3000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1348,8 +1348,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             0x31,
                             0xCE
                         };
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1372,8 +1372,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             addrCheckSum
                         };
 
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1390,8 +1390,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         byte dataCheckSum = DataStructure.CalculateChecksum(dataBuffer.ToArray());
                         dataBuffer.Add(dataCheckSum);
 
-                        receiveByte2 = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(dataBuffer.ToArray(), 5000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("No ACK");
                             StopProgressBar(10);
@@ -1408,8 +1408,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         0x99,
                         0x66
                 };
-                receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                if (receiveByte2 != 0x79)
+                ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                if (ack != (byte)Responses.ACK)
                 {
                     PrintMesg("Exit Download Mode - No ACK");
                     StopProgressBar(10);
@@ -1421,9 +1421,9 @@ namespace ElbeRen.Views.Pages.MassProduction
                 StopProgressBar(100);
                 // Program user data flow end
             }
-            catch (System.Exception e_)
+            catch (System.Exception ex)
             {
-                PrintMesg("Exception occurred when downloading. Details: " + e_.Message);
+                PrintMesg("Exception occurred when downloading. Details: " + ex.Message);
                 StopProgressBar(10);
                 ViewModel.NoProgressIsOnTheWay = true;
                 return;
@@ -1475,7 +1475,7 @@ namespace ElbeRen.Views.Pages.MassProduction
         /// </summary>
         private void UpdateFirmware()
         {
-            string erase_result = string.Empty;
+            string retStr = string.Empty;
 
             ViewModel.NoProgressIsOnTheWay = false;
             if (Monitor.TryEnter(SerialPortClass.downloadLocker) == false)
@@ -1486,26 +1486,26 @@ namespace ElbeRen.Views.Pages.MassProduction
             }
             StartProgressBar();
             PrintMesg("Erase Firmware ...");
-            erase_result = FirmwareErase.FirmwareEraseProcess();
-            PrintMesg(erase_result);
-            bool update_ok = (erase_result == "Firmware Erase Ok.");
+            retStr = FirmwareErase.FirmwareEraseProcess();
+            PrintMesg(retStr);
+            bool update_ok = (retStr == "Firmware Erase Ok.");
 
             // A missing section is skipped silently, and each step's result text is printed as
             // returned; a failed step stops the steps after it.
             if (update_ok && SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection1 != null)
             {
                 PrintMesg("Program Firmware Section1 ...");
-                erase_result = FirmwareProgramSPC1169Platform.FirmwareUpdateProcess(0x10000000, SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection1);
-                PrintMesg(erase_result);
-                update_ok = (erase_result == "Firmware Program Ok.");
+                retStr = FirmwareProgramSPC1169Platform.FirmwareUpdateProcess(0x10000000, SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection1);
+                PrintMesg(retStr);
+                update_ok = (retStr == "Firmware Program Ok.");
             }
 
             if (update_ok && SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection2 != null)
             {
                 PrintMesg("Program Firmware Section2 ...");
-                erase_result = FirmwareProgramSPC1169Platform.FirmwareUpdateProcess(0x10010000, SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection2);
-                PrintMesg(erase_result);
-                update_ok = (erase_result == "Firmware Program Ok.");
+                retStr = FirmwareProgramSPC1169Platform.FirmwareUpdateProcess(0x10010000, SPC1169PlatformBinData.FirmwareDataOfSPC1169PlatformSection2);
+                PrintMesg(retStr);
+                update_ok = (retStr == "Firmware Program Ok.");
             }
             StopProgressBar(update_ok ? 100 : 10);
             Monitor.Exit(SerialPortClass.downloadLocker);
@@ -1535,7 +1535,7 @@ namespace ElbeRen.Views.Pages.MassProduction
             List<UInt32> SelectedAddr = new List<UInt32>();
             List<byte> projInfoList = new List<byte>();
             byte[] sendbuffer = null;
-            byte receiveByte2 = 0;
+            byte ack = 0;
             byte[] addrLowHigh = new byte[4];
             FunctionStatus.FuncStatus status = FunctionStatus.FuncStatus.ERROR;
             bool? dialogResult = false;
@@ -1562,8 +1562,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                 };
                 // This overload also collects the reply bytes into projInfoList, which becomes the
                 // source for the selection dialog.
-                receiveByte2 = SerialPortClass.Dispatch(sendbuffer, ref projInfoList, 5000);
-                if (receiveByte2 != 0x79)
+                ack = SerialPortClass.Dispatch(sendbuffer, ref projInfoList, 5000);
+                if (ack != (byte)Responses.ACK)
                 {
                     PrintMesg("Get project information - 0x61 No ACK");
                     StopProgressBar(10);
@@ -1576,8 +1576,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         0x99,
                         0x66
                 };
-                receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                if (receiveByte2 != 0x79)
+                ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                if (ack != (byte)Responses.ACK)
                 {
                     PrintMesg("Exit - 0x99 No ACK");
                     StopProgressBar(10);
@@ -1619,8 +1619,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                                 0x45,
                                 0xBA
                         };
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("Erase project region - 0x45 No ACK");
                             StopProgressBar(10);
@@ -1643,8 +1643,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                         };
                         // The ACK to an erase address is awaited up to 15 s, far longer than the 2
                         // s used elsewhere.
-                        receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 15000);
-                        if (receiveByte2 != 0x79)
+                        ack = SerialPortClass.Dispatch(sendbuffer, 15000);
+                        if (ack != (byte)Responses.ACK)
                         {
                             PrintMesg("Erase project region - send addr No ACK");
                             StopProgressBar(10);
@@ -1658,8 +1658,8 @@ namespace ElbeRen.Views.Pages.MassProduction
                             0x99,
                             0x66
                     };
-                    receiveByte2 = SerialPortClass.Dispatch(sendbuffer, 2000);
-                    if (receiveByte2 != 0x79)
+                    ack = SerialPortClass.Dispatch(sendbuffer, 2000);
+                    if (ack != (byte)Responses.ACK)
                     {
                         PrintMesg("Exit - 0x99 No ACK");
                         StopProgressBar(10);
@@ -1676,9 +1676,9 @@ namespace ElbeRen.Views.Pages.MassProduction
                 }
                 ViewModel.NoProgressIsOnTheWay = true;
             }
-            catch (System.Exception e_)
+            catch (System.Exception ex)
             {
-                PrintMesg("Error details: " + e_.Message);
+                PrintMesg("Error details: " + ex.Message);
                 StopProgressBar(10);
                 ViewModel.NoProgressIsOnTheWay = true;
                 return;
@@ -1723,9 +1723,9 @@ namespace ElbeRen.Views.Pages.MassProduction
                 StopProgressBar(100);
                 ViewModel.NoProgressIsOnTheWay = true;
             }
-            catch (System.Exception e_)
+            catch (System.Exception ex)
             {
-                PrintMesg("Error details: " + e_.Message);
+                PrintMesg("Error details: " + ex.Message);
                 StopProgressBar(10);
                 ViewModel.NoProgressIsOnTheWay = true;
                 return;
