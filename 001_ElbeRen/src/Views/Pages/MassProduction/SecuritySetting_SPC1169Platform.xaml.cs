@@ -74,24 +74,24 @@ namespace ElbeRen.Views.Pages.MassProduction
             {
                 if (ViewModel.IsPasswordUnlock == true)
                 {
-                    List<string> keyWord = ViewModel.PasswordContent.Trim().Split([" "], StringSplitOptions.RemoveEmptyEntries).ToList();
+                    List<string> keyWords = ViewModel.PasswordContent.Trim().Split([" "], StringSplitOptions.RemoveEmptyEntries).ToList();
                     // Between 1 and 8 hex tokens are accepted; blank or whitespace-only text gives
                     // zero tokens and is rejected.
-                    if (keyWord.Count() > 8 || keyWord.Count() == 0)
+                    if (keyWords.Count() > 8 || keyWords.Count() == 0)
                     {
                         PrintInfo(InfoBarSeverity.Error, "Encrypt key number is null or bigger than 8.");
                         return;
                     }
                     ViewModel.Password.Clear();
-                    for (int i = 0; i < keyWord.Count(); i++)
+                    for (int i = 0; i < keyWords.Count(); i++)
                     {
                         // A token that is not hex or exceeds FF makes Convert.ToByte throw, which
                         // ends in "Setting Fail.".
-                        ViewModel.Password.Add(Convert.ToByte(keyWord[i], 16));
+                        ViewModel.Password.Add(Convert.ToByte(keyWords[i], 16));
                     }
                     // Short keys are padded with zero bytes to exactly 8, e.g. "AA BB" gives AA BB
                     // 00 00 00 00 00 00.
-                    for (int i = 0; i < (8 - keyWord.Count()); i++)
+                    for (int i = 0; i < (8 - keyWords.Count()); i++)
                     {
                         ViewModel.Password.Add(Convert.ToByte("00", 16));
                     }
